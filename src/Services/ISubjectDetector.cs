@@ -1,0 +1,8 @@
+using System.Windows.Media.Imaging;
+
+namespace LordaVik.Services;
+
+public interface ISubjectDetector : IDisposable
+{
+    SubjectDetectionResult Detect(BitmapSource image);
+}
