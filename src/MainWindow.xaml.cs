@@ -906,6 +906,54 @@ namespace LordaVik
             return false;
         }
 
+        private void SaveCurrent_Click(object sender, RoutedEventArgs e)
+        {
+            if (!EnsureCoreAccess())
+            {
+                return;
+            }
+
+            if (_originalImage is null || _currentPlan is null || ImageListBox.SelectedItem is not ImageItem item)
+            {
+                return;
+            }
+
+            if (!TryReadBatchSettings(out BatchSettings? settings, out string settingsError))
+            {
+                MessageBox.Show(this, settingsError, "参数错误", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            // The default name follows CreateUniqueOutputPath, and the dialog opens beside the
+            // original image.
+            SaveFileDialog dialog = new()
+            {
+                Title = "保存裁切结果",
+                FileName = Path.GetFileNameWithoutExtension(item.FileName) + "_crop" + settings!.Extension,
+                InitialDirectory = item.DirectoryName,
+                DefaultExt = settings.Extension,
+                Filter = $"{settings.Extension.TrimStart('.').ToUpperInvariant()}|*{settings.Extension}"
+            };
+
+            if (dialog.ShowDialog(this) != true)
+            {
+                return;
+            }
+
+            try
+            {
+                // After an auto-straighten `_originalImage` is the straightened bitmap, which the
+                // current plan was calculated on.
+                ImageCropper.Save(_originalImage, _currentPlan, dialog.FileName, settings.PaddingColor, settings.JpegQuality);
+                StatusTextBlock.Text = $"已保存：{Path.GetFileName(dialog.FileName)}";
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException)
+            {
+                StatusTextBlock.Text = "保存失败";
+                MessageBox.Show(this, $"保存失败：{exception.Message}", "保存失败", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+
         private async void BatchProcess_Click(object sender, RoutedEventArgs e)
         {
             if (!EnsureCoreAccess())
