@@ -930,9 +930,7 @@ namespace LordaVik
             {
                 Title = "保存裁切结果",
                 FileName = Path.GetFileNameWithoutExtension(item.FileName) + "_crop" + settings!.Extension,
-                InitialDirectory = item.DirectoryName,
-                DefaultExt = settings.Extension,
-                Filter = $"{settings.Extension.TrimStart('.').ToUpperInvariant()}|*{settings.Extension}"
+                InitialDirectory = item.DirectoryName
             };
 
             if (dialog.ShowDialog(this) != true)
@@ -949,7 +947,6 @@ namespace LordaVik
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException)
             {
-                StatusTextBlock.Text = "保存失败";
                 MessageBox.Show(this, $"保存失败：{exception.Message}", "保存失败", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
