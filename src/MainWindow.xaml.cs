@@ -182,7 +182,7 @@ namespace LordaVik
                     : $"AI 识别完成 · 已摆正 {Math.Abs(appliedAngle):F1}° · 置信度 {result.Confidence:P0} · {result.InferenceTime.TotalSeconds:F1} 秒";
                 StatusTextBlock.Text = "AI 主体框已生成，可手动微调";
             }
-            catch (Exception exception) when (exception is IOException or InvalidOperationException or NotSupportedException or Microsoft.ML.OnnxRuntime.OnnxRuntimeException)
+            catch (Exception exception) when (exception is IOException or InvalidDataException or InvalidOperationException or NotSupportedException or Microsoft.ML.OnnxRuntime.OnnxRuntimeException)
             {
                 DetectionInfoTextBlock.Text = "AI 识别失败，仍可继续手动框选";
                 StatusTextBlock.Text = "AI 识别失败";
@@ -1161,7 +1161,7 @@ namespace LordaVik
                     MessageBoxButton.OK,
                     failures.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
             }
-            catch (Exception exception) when (exception is IOException or InvalidOperationException or NotSupportedException or Microsoft.ML.OnnxRuntime.OnnxRuntimeException)
+            catch (Exception exception) when (exception is IOException or InvalidDataException or InvalidOperationException or NotSupportedException or Microsoft.ML.OnnxRuntime.OnnxRuntimeException)
             {
                 BatchInfoTextBlock.Text = "批量处理无法启动";
                 StatusTextBlock.Text = "批量处理失败";
