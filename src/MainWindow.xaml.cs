@@ -33,6 +33,7 @@ namespace LordaVik
         private ISubjectDetector? _subjectDetector;
         private string _aiMode = "cpu";
         private CancellationTokenSource? _batchCancellation;
+        private bool _isDetecting;
         private bool _isSynchronizingSettings;
         private readonly SeltetixMemberClient _memberClient;
         private SeltetixMemberState _memberState = new();
@@ -129,6 +130,7 @@ namespace LordaVik
 
             AutoDetectButton.IsEnabled = false;
             ImageListBox.IsEnabled = false;
+            _isDetecting = true;
             DetectionInfoTextBlock.Text = "正在加载本地模型并识别，请稍候……";
             StatusTextBlock.Text = "AI 正在识别主体";
 
@@ -190,10 +192,12 @@ namespace LordaVik
             }
             finally
             {
-                ImageListBox.IsEnabled = true;
-                // The button is re-enabled only when an image is loaded. If the selection failed
+                _isDetecting = false;
+                // A batch started meanwhile keeps the list and the button off until it ends. The
+                // button is re-enabled only when an image is loaded. If the selection failed
                 // meanwhile, it stays off.
-                AutoDetectButton.IsEnabled = _originalImage is not null;
+                ImageListBox.IsEnabled = _batchCancellation is null;
+                AutoDetectButton.IsEnabled = _batchCancellation is null && _originalImage is not null;
             }
         }
 
@@ -201,7 +205,11 @@ namespace LordaVik
         {
             SaveSettings();
             _batchCancellation?.Cancel();
-            _subjectDetector?.Dispose();
+            // A detector still running inference on a worker thread is left to the process exit.
+            if (_batchCancellation is null && !_isDetecting)
+            {
+                _subjectDetector?.Dispose();
+            }
             _memberClient.Dispose();
             base.OnClosed(e);
         }
@@ -224,16 +232,26 @@ namespace LordaVik
             string modelPath = Path.Combine(AppContext.BaseDirectory, "Models", modelFileName);
             // Model construction runs off the UI thread because loading an ONNX session can take
             // seconds.
-            _subjectDetector = await Task.Run(() => new BiRefNetSubjectDetector(modelPath, useGpu));
+            BiRefNetSubjectDetector detector = await Task.Run(() => new BiRefNetSubjectDetector(modelPath, useGpu));
+            // A detection and a batch can both start a load. The first one loaded is kept and the
+            // other is released.
+            if (_subjectDetector is null)
+            {
+                _subjectDetector = detector;
+            }
+            else
+            {
+                detector.Dispose();
+            }
         }
 
         private void OpenAdvancedSettings_Click(object sender, RoutedEventArgs e)
         {
-            // A running batch holds a reference to the current detector. Switching mode would
-            // dispose it mid-loop, so switching is refused until `_batchCancellation` is cleared.
-            if (_batchCancellation is not null)
+            // A running batch or detection holds a reference to the current detector. Switching
+            // mode would dispose it mid-inference, so switching is refused until both have ended.
+            if (_batchCancellation is not null || _isDetecting)
             {
-                MessageBox.Show(this, "请等待当前批量处理结束后再切换 AI 模式。", "暂时无法切换", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(this, "请等待当前识别或批量处理结束后再切换 AI 模式。", "暂时无法切换", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 

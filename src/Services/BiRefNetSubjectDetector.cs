@@ -52,7 +52,7 @@ public sealed class BiRefNetSubjectDetector : ISubjectDetector, IDisposable
 
         // CPU 默认使用逻辑核心数的一半作为 intra-op 并行度。
         var intra = intraOpThreads < 0 ? Math.Max(1, Environment.ProcessorCount / 2) : intraOpThreads;
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
             IntraOpNumThreads = intra,

@@ -77,7 +77,7 @@ public static class ImageCropper
         };
 
     /// <summary>读取手机照片 EXIF 方向；避免用户手机拍摄裁切时得到旋转方向。</summary>
-    private static ushort ReadOrientation(BitmapMetadata? metadata)
+    internal static ushort ReadOrientation(BitmapMetadata? metadata)
     {
         try
         {
@@ -92,7 +92,7 @@ public static class ImageCropper
     }
 
     /// <summary>把 EXIF 方向 2～8 映射到单次无缩放变换，保持拍摄方向。</summary>
-    private static Transform? CreateOrientationTransform(ushort orientation) => orientation switch
+    internal static Transform? CreateOrientationTransform(ushort orientation) => orientation switch
     {
         2 => new ScaleTransform(-1, 1),
         3 => new RotateTransform(180),

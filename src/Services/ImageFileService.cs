@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace LordaVik.Services;
@@ -67,7 +68,7 @@ public static class ImageFileService
     /// <summary>
     /// Throws FileNotFoundException both for a missing file and for an unsupported extension.
     /// </summary>
-    public static BitmapImage LoadPreview(string filePath, int decodePixelWidth = 1600)
+    public static BitmapSource LoadPreview(string filePath, int decodePixelWidth = 1600)
     {
         var fullPath = Path.GetFullPath(filePath);
         if (!File.Exists(fullPath) || !IsSupported(fullPath))
@@ -86,6 +87,20 @@ public static class ImageFileService
         image.EndInit();
         // Frozen so the image can be handed to the UI thread from a worker thread.
         image.Freeze();
-        return image;
+
+        // The EXIF orientation is applied as in ImageCropper.LoadOriginal, so the preview is turned
+        // the same way as the original that is cropped.
+        Transform? transform;
+        using (var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
+            transform = ImageCropper.CreateOrientationTransform(ImageCropper.ReadOrientation(frame.Metadata as BitmapMetadata));
+        }
+        if (transform is null)
+            return image;
+
+        var oriented = new TransformedBitmap(image, transform);
+        oriented.Freeze();
+        return oriented;
     }
 }
