@@ -227,8 +227,8 @@ namespace LordaVik
             // "gpu" selects the fp16 model; every other value falls back to the CPU model.
             bool useGpu = _aiMode == "gpu";
             string modelFileName = useGpu
-                ? "BiRefNet-lite-fp16.onnx"
-                : "BiRefNet-general-bb_swin_v1_tiny-epoch_232.onnx";
+                ? BiRefNetSubjectDetector.GpuModelFileName
+                : BiRefNetSubjectDetector.ModelFileName;
             string modelPath = Path.Combine(AppContext.BaseDirectory, "Models", modelFileName);
             // Model construction runs off the UI thread because loading an ONNX session can take
             // seconds.
