@@ -71,8 +71,7 @@ public sealed class BiRefNetSubjectDetector : ISubjectDetector, IDisposable
     public SubjectDetectionResult Detect(System.Windows.Media.Imaging.BitmapSource image)
     {
         ArgumentNullException.ThrowIfNull(image);
-        var prepared = PrepareInput(image);
-        return DetectPrepared(prepared);
+        return DetectPrepared(PrepareInput(image));
     }
 
     /// <summary>
